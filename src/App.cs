@@ -94,7 +94,7 @@ public partial class App : Application
             // An unparseable or failing theme setting falls back to the light theme instead of
             // blocking the main window.
             try { ThemeManager.Apply(ThemeManager.Parse(Services.Settings.Current.ThemeMode)); }
-            catch { ThemeManager.Apply(ThemeMode.Light); }
+            catch { ThemeManager.Apply(UI.Theming.ThemeMode.Light); }
 
             var window = new MainWindow(Services);
             MainWindow = window;
@@ -120,7 +120,10 @@ public sealed class AppServices
     public ProjectRepository Projects { get; }
     public TotalsService Totals { get; }
     public PdfExporter Pdf { get; }
-    public DeviceService Devices { get; }
+    /// <summary>
+    /// Created in InitializeAsync, once the settings have resolved the app data folder it lives in.
+    /// </summary>
+    public DeviceService Devices { get; private set; } = null!;
     public RemoteBidService RemoteBids { get; }
 
     public AppServices()
@@ -130,9 +133,6 @@ public sealed class AppServices
         Totals = new TotalsService();
         Auth = new AuthService();
         Pdf = new PdfExporter();
-        // Builds a second SettingsService just for its paths, before Settings.LoadOrCreateDefaults
-        // has run.
-        Devices = new DeviceService(new SettingsService().Paths.AppDataDir);
         RemoteBids = new RemoteBidService();
     }
 
@@ -147,6 +147,7 @@ public sealed class AppServices
 
         Projects.Initialize(Settings.Paths.DatabasePath);
         Totals.Initialize(Projects, Settings);
+        Devices = new DeviceService(Settings.Paths.AppDataDir);
         Devices.Initialize();
 
         await Auth.TryOfflineSignInAsync();

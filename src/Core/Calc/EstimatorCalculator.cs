@@ -73,6 +73,8 @@ public sealed class EstimatorCalculator
             decimal techPayout = RoundMoney(profit * (op.TechnicianPayoutPercent / 100m));
             decimal companyProfit = RoundMoney(profit - techPayout);
 
+            // The category's total carries its overhead and profit on top of its base.
+            catTotals[cat] = RoundMoney(withOverhead + profit);
             catOverhead[cat] = overhead;
             catProfit[cat] = profit;
             catTechPay[cat] = techPayout;

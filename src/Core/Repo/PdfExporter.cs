@@ -344,10 +344,10 @@ public sealed class PdfExporter
                     }
                     else
                     {
-                        // The category summary table appears only in the OverheadProfitIncluded
+                        // The category summary table appears only in the Category
                         // mode. _pricing is dereferenced here without a null check, unlike the
                         // constructor, which tolerates a null pricing.
-                        if (_display.ShowCategories && _pricing.ProposalMode == ProposalMode.OverheadProfitIncluded)
+                        if (_display.ShowCategories && _pricing.ProposalMode == ProposalMode.Category)
                         {
                             AddCategoryTotals(document);
                         }

@@ -1,4 +1,3 @@
-using JalroRex.Core.Logging;
 
 namespace JalroRex.Core.Services;
 

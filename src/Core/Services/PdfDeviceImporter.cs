@@ -1,4 +1,3 @@
-using JalroRex.Core.Logging;
 using JalroRex.Core.Models;
 
 namespace JalroRex.Core.Services;
@@ -250,7 +249,7 @@ public sealed class PdfDeviceImporter
         // the mapping's order wins.
         var exactMatch = mapping.FirstOrDefault(e =>
             e.Key.Equals(desc, StringComparison.OrdinalIgnoreCase));
-        if (exactMatch.Value.deviceName != null)
+        if (exactMatch.Value.DeviceName != null)
             return exactMatch.Value;
 
         // Matches either way: the description contains a key, or a key contains the description's
@@ -258,7 +257,7 @@ public sealed class PdfDeviceImporter
         var partialMatch = mapping.FirstOrDefault(e =>
             desc.Contains(e.Key.ToUpperInvariant()) ||
             e.Key.ToUpperInvariant().Contains(desc.Split(' ')[0]));
-        if (partialMatch.Value.deviceName != null)
+        if (partialMatch.Value.DeviceName != null)
             return partialMatch.Value;
 
         return null;

@@ -2,7 +2,6 @@ using System.Text;
 using iText.Kernel.Pdf;
 using iText.Kernel.Pdf.Canvas.Parser;
 using iText.Kernel.Pdf.Canvas.Parser.Listener;
-using JalroRex.Core.Logging;
 
 namespace JalroRex.Core.Services;
 

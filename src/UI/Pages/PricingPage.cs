@@ -176,8 +176,8 @@ public partial class PricingPage : Page
     {
         if (_pricing is null) return;
 
-        // If nothing is selected, the proposal mode defaults to Detailed.
-        _pricing.ProposalMode = ProposalModeCombo.SelectedItem is ProposalMode pm ? pm : ProposalMode.Detailed;
+        // If nothing is selected, the proposal mode defaults to Itemized.
+        _pricing.ProposalMode = ProposalModeCombo.SelectedItem is ProposalMode pm ? pm : ProposalMode.Itemized;
 
         _pricing.Tax.Enabled           = TaxEnabledChk.IsChecked == true;
         _pricing.Tax.TaxRatePercent    = ParseDecimal(TaxRateTxt.Text);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using JalroRex.AppCore.Settings;
 using JalroRex.Core.Models;
 
 namespace JalroRex.UI.Pages;
