@@ -24,10 +24,15 @@ public sealed class DocumentTextExtractor
         var ext => throw new NotSupportedException($"File format not supported: {ext}")
     });
 
+    /// <summary>
+    /// The text with its page markers; a PDF whose pages hold no text at all (image-only) gives an
+    /// empty string, so the importer reports it.
+    /// </summary>
     private static string ExtractPdf(string filePath)
     {
         using var extractor = new PdfTextExtractor(filePath);
-        return extractor.ExtractAllText();
+        var text = extractor.ExtractAllText();
+        return text.Split('\n').All(line => string.IsNullOrWhiteSpace(line) || line.StartsWith("--- PAGE ")) ? string.Empty : text;
     }
 
     // ---------------- .docx ----------------
