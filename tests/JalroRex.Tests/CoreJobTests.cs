@@ -152,4 +152,52 @@ public sealed class CoreJobTests : IDisposable
         reloaded.Add(new SavedDevice { Name = "Keypad" });
         Assert.Equal(3, reloaded.GetAll().Single(d => d.Name == "Keypad").Id);
     }
+    [Fact]
+    public void CorruptSettingsFileFallsBackToDefaultsWithoutOverwritingIt()
+    {
+        File.WriteAllText(_app.Settings.Paths.SettingsFilePath, "{ not json");
+
+        var settings = new SettingsService();
+        settings.LoadOrCreateDefaults();
+
+        Assert.Equal(125m, settings.Current.DefaultLaborRate);
+        Assert.Equal("{ not json", File.ReadAllText(settings.Paths.SettingsFilePath));
+    }
+
+    [Fact]
+    public void AdderModesMultiplyByTheirCountsAndDisabledTaxAddsNothing()
+    {
+        var (project, revision) = _app.CreatePricedProject();
+        var pricing = _app.Projects.GetPricing(revision.RevisionId, _app.Settings.Current);
+        pricing.Adders.TravelMode = "PerVisit";
+        pricing.Adders.TravelVisits = 3;
+        pricing.Adders.LodgingEnabled = true;
+        pricing.Adders.LodgingMode = "PerNight";
+        pricing.Adders.LodgingNights = 2;
+        pricing.Adders.LodgingFee = 150;
+        pricing.Adders.LadderEnabled = true;
+        pricing.Adders.LadderMode = FeeMode.Percent;
+        pricing.Adders.LadderValue = 4;
+        pricing.Adders.CadEnabled = true;
+        pricing.Adders.CadValue = 80;
+        pricing.Tax.Enabled = false;
+        _app.Projects.SavePricing(revision.RevisionId, pricing);
+
+        var totals = _app.Totals.ComputeTotals(project, revision);
+
+        // Travel 3 x 200, lodging 2 x 150, ladder 4% of 250 labor; CAD flat 80; admin 25.
+        Assert.Equal((600m, 300m, 10m), (totals.TravelFee, totals.LodgingFee, totals.LadderFee));
+        Assert.Equal(1010m, totals.CategoryTotals[SystemCategory.General]);
+        Assert.Equal(0m, totals.Tax);
+        Assert.Equal(657.80m + 1010m + 80m + 25m, totals.GrandTotal);
+    }
+
+    [Fact]
+    public void BidPackageOfAnotherFormatIsRejectedBeforeAnythingIsWritten()
+    {
+        var package = new BidPackage { FormatVersion = 2, Project = new ProjectHeader { JobName = "Future" } };
+
+        Assert.Throws<InvalidOperationException>(() => _app.Projects.ImportBidPackage(package));
+        Assert.Empty(_app.Projects.GetProjects());
+    }
 }

@@ -47,20 +47,13 @@ public sealed class DeviceImportTests : IDisposable
         return path;
     }
 
-    /// <summary>A .docx holding a paragraph and the product table as a Word table.</summary>
-    private string Docx(string name)
+    /// <summary>A .docx holding paragraphs, then a Word table of the given rows.</summary>
+    private string Docx(string name, IEnumerable<string> paragraphs, IEnumerable<string[]> rows)
     {
-        const string w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-        string Cell(string text) => $"<w:tc><w:p><w:r><w:t>{SecurityElement.Escape(text)}</w:t></w:r></w:p></w:tc>";
-        var rows = ProductTable.Skip(1).Select(line =>
-        {
-            var parts = line.Split(' ');
-            var cells = line.StartsWith("Product") ? new[] { "Product ID", "Description", "Quantity" }
-                : new[] { parts[0], string.Join(" ", parts[1..^1]), parts[^1] };
-            return "<w:tr>" + string.Concat(cells.Select(Cell)) + "</w:tr>";
-        });
-        var xml = $"<w:document xmlns:w=\"{w}\"><w:body><w:p><w:r><w:t>{ProductTable[0]}</w:t></w:r></w:p>"
-            + $"<w:tbl>{string.Concat(rows)}</w:tbl></w:body></w:document>";
+        static string Para(string text) => $"<w:p><w:r><w:t xml:space=\"preserve\">{SecurityElement.Escape(text)}</w:t></w:r></w:p>";
+        var table = string.Concat(rows.Select(r => "<w:tr>" + string.Concat(r.Select(c => $"<w:tc>{Para(c)}</w:tc>")) + "</w:tr>"));
+        var xml = "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"
+            + string.Concat(paragraphs.Select(Para)) + $"<w:tbl>{table}</w:tbl></w:body></w:document>";
 
         var path = Path.Combine(_folder, name);
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
@@ -96,7 +89,9 @@ public sealed class DeviceImportTests : IDisposable
     [Fact]
     public async Task WordDocumentsGiveTheSameDevicesAsThePdf()
     {
-        var docx = await _importer.ImportFromDocumentAsync(Docx("quote.docx"));
+        var rows = ProductTable.Skip(2).Select(line => line.Split(' ')).Select(p => new[] { p[0], string.Join(" ", p[1..^1]), p[^1] });
+        var docx = await _importer.ImportFromDocumentAsync(Docx("quote.docx", ProductTable.Take(1),
+            rows.Prepend(new[] { "Product ID", "Description", "Quantity" })));
         var doc = await _importer.ImportFromDocumentAsync(Path.Combine(AppContext.BaseDirectory, "Data", "products.doc"));
 
         Assert.Equal(ProductDevices, Summary(docx));
@@ -145,6 +140,26 @@ public sealed class DeviceImportTests : IDisposable
             .Select(d => (d.MatchedDeviceName, d.Category, d.Count));
         Assert.Equal(new[] { ("Card Reader", SystemCategory.Access, 3), ("Camera", SystemCategory.CCTV, 1) }, legend);
         Assert.Contains("✓ Legend-based detection found 2 device(s) - HIGH CONFIDENCE", result.Warnings);
+    }
+
+    [Fact]
+    public async Task LegendEntriesTakeEachSeparatorEndAtTheFirstOtherLineAndCountWholeWords()
+    {
+        var path = Docx("legend.docx", new[]
+        {
+            "SYMBOL LEGEND", "CR = CARD READER", "SD - SMOKE DETECTOR", "PB – PANIC BUTTON", "GB: GLASS BREAK", "DC   DOOR CONTACT",
+            "GENERAL NOTES", "AP = ACCESS POINT",
+            "CR CR-2 SCR CRT SD SD PB GB DC DC DC AP",
+        }, Array.Empty<string[]>());
+
+        var result = await _importer.ImportFromDocumentAsync(path);
+
+        var legend = result.DetectedDevices.Where(d => d.DetectionMethod == DetectionMethod.TextLegend)
+            .Select(d => (d.SourceText, d.Count)).OrderBy(d => d.SourceText);
+        Assert.Equal(new[]
+        {
+            ("CR = CARD READER", 2), ("DC = DOOR CONTACT", 3), ("GB = GLASS BREAK", 1), ("PB = PANIC BUTTON", 1), ("SD = SMOKE DETECTOR", 2),
+        }, legend);
     }
 
     [Fact]

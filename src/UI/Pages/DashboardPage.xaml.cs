@@ -59,38 +59,20 @@ public partial class DashboardPage : Page
             return;
         }
 
-        try
+        await BidRequestAsync("Upload failed", async () =>
         {
             var package = _services.Projects.ExportBidPackage(project, _services.Settings.Current);
             var bidId = await _services.RemoteBids.UploadBidAsync(ApiUrl, AccessToken, package);
             _services.Projects.SetRemoteBidId(project.ProjectId, bidId);
             RefreshProjects();
             MessageBox.Show($"Project uploaded as bid {bidId}.", "JALROREX");
-        }
-        catch (RemoteBidAuthenticationException ex)
-        {
-            MessageBox.Show(ex.Message, "JALROREX");
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show("Upload failed: " + ex.Message, "JALROREX");
-        }
+        });
     }
 
     private async void ListBids_Click(object sender, RoutedEventArgs e)
     {
-        try
-        {
-            BidsList.ItemsSource = await _services.RemoteBids.ListBidsAsync(ApiUrl, AccessToken);
-        }
-        catch (RemoteBidAuthenticationException ex)
-        {
-            MessageBox.Show(ex.Message, "JALROREX");
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show("Could not list bids: " + ex.Message, "JALROREX");
-        }
+        await BidRequestAsync("Could not list bids", async () =>
+            BidsList.ItemsSource = await _services.RemoteBids.ListBidsAsync(ApiUrl, AccessToken));
     }
 
     private async void Download_Click(object sender, RoutedEventArgs e)
@@ -101,12 +83,24 @@ public partial class DashboardPage : Page
             return;
         }
 
-        try
+        await BidRequestAsync("Download failed", async () =>
         {
             var package = await _services.RemoteBids.DownloadBidAsync(ApiUrl, AccessToken, summary.BidId);
             var (project, _) = _services.Projects.ImportBidPackage(package);
             RefreshProjects();
             MessageBox.Show($"Bid downloaded as project '{project.JobName}'.", "JALROREX");
+        });
+    }
+
+    /// <summary>
+    /// Runs a bid server request; a rejected sign-in shows its own message, any other failure is
+    /// shown after the action's name.
+    /// </summary>
+    private static async Task BidRequestAsync(string failure, Func<Task> request)
+    {
+        try
+        {
+            await request();
         }
         catch (RemoteBidAuthenticationException ex)
         {
@@ -114,7 +108,7 @@ public partial class DashboardPage : Page
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Download failed: " + ex.Message, "JALROREX");
+            MessageBox.Show($"{failure}: {ex.Message}", "JALROREX");
         }
     }
 }
