@@ -126,56 +126,106 @@ public sealed class DocumentTextExtractor
         int pieces = (lcb - 4) / 12;
 
         var encoding = CodePagesEncodingProvider.Instance.GetEncoding(1252) ?? Encoding.Latin1;
-        var raw = new StringBuilder();
+        var rowEnds = TableRowEnds(wordDocument, table, pos);
+        var text = new StringBuilder();
         for (int p = 0; p < pieces; p++)
         {
             int cpStart = BitConverter.ToInt32(table, plc + p * 4);
             int cpEnd = BitConverter.ToInt32(table, plc + (p + 1) * 4);
             uint fcCompressed = BitConverter.ToUInt32(table, plc + (pieces + 1) * 4 + p * 8 + 2);
-            int chars = cpEnd - cpStart;
             bool compressed = (fcCompressed & 0x40000000) != 0;
             int fc = (int)(fcCompressed & 0x3FFFFFFF);
 
-            raw.Append(compressed
-                ? encoding.GetString(wordDocument, fc / 2, chars)
-                : Encoding.Unicode.GetString(wordDocument, fc, chars * 2));
+            for (int k = 0; k < cpEnd - cpStart; k++)
+            {
+                int offset = compressed ? fc / 2 + k : fc + 2 * k;
+                char c = compressed
+                    ? encoding.GetString(wordDocument, offset, 1)[0]
+                    : (char)BitConverter.ToUInt16(wordDocument, offset);
+                AppendPlain(text, c, rowEnds.Any(r => r.Start <= offset && offset < r.End));
+            }
         }
 
-        return ToPlainText(raw.ToString());
+        return text.ToString();
     }
 
     /// <summary>
-    /// Paragraph marks become line breaks and cell marks spaces. Word ends a table row with a
-    /// row-end mark right after the last cell's mark, so a cell mark that follows another one ends
-    /// the row.
+    /// Paragraph marks become line breaks; a cell mark becomes a space, or a line break where it
+    /// ends a table row.
     /// </summary>
-    private static string ToPlainText(string raw)
+    private static void AppendPlain(StringBuilder text, char c, bool endsRow)
     {
-        var text = new StringBuilder();
-        for (int i = 0; i < raw.Length; i++)
+        switch (c)
         {
-            char c = raw[i];
-            switch (c)
+            case '\r':
+            case '\v':
+            case '\f':
+                text.Append('\n');
+                break;
+            case '\a' when endsRow:
+                if (text.Length > 0 && text[^1] == ' ') text.Length--;
+                text.Append('\n');
+                break;
+            case '\a':
+                text.Append(' ');
+                break;
+            default:
+                if (c >= ' ' || c == '\t') text.Append(c);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// The file ranges of the paragraphs that end table rows: those whose properties in the
+    /// PlcBtePapx (the 14th FibRgFcLcb pair) set sprmPFTtp or sprmPFInnerTtp.
+    /// </summary>
+    private static List<(int Start, int End)> TableRowEnds(byte[] wordDocument, byte[] table, int fibRgFcLcb)
+    {
+        var ranges = new List<(int, int)>();
+        int fcBte = BitConverter.ToInt32(wordDocument, fibRgFcLcb + 13 * 8);
+        int lcbBte = BitConverter.ToInt32(wordDocument, fibRgFcLcb + 13 * 8 + 4);
+        int fkps = (lcbBte - 4) / 8;
+
+        for (int b = 0; b < fkps; b++)
+        {
+            // Each PapxFkp is a 512-byte page: FCs, then BxPap entries, with crun in its last byte.
+            int page = (BitConverter.ToInt32(table, fcBte + (fkps + 1) * 4 + b * 4) & 0x3FFFFF) * 512;
+            int crun = wordDocument[page + 511];
+            for (int r = 0; r < crun; r++)
             {
-                case '\r':
-                case '\v':
-                case '\f':
-                    text.Append('\n');
-                    break;
-                case '\a':
-                    if (i > 0 && raw[i - 1] == '\a')
-                    {
-                        if (text.Length > 0 && text[^1] == ' ') text.Length--;
-                        text.Append('\n');
-                    }
-                    else text.Append(' ');
-                    break;
-                default:
-                    if (c >= ' ' || c == '\t') text.Append(c);
-                    break;
+                int bOffset = wordDocument[page + (crun + 1) * 4 + r * 13];
+                if (bOffset == 0) continue;
+                int papx = page + bOffset * 2;
+                int cb = wordDocument[papx];
+                int start = cb == 0 ? papx + 2 : papx + 1;
+                int length = cb == 0 ? wordDocument[papx + 1] * 2 : cb * 2 - 1;
+                // The grpprl follows the two-byte istd.
+                if (EndsRow(wordDocument, start + 2, start + length))
+                    ranges.Add((BitConverter.ToInt32(wordDocument, page + r * 4), BitConverter.ToInt32(wordDocument, page + (r + 1) * 4)));
             }
         }
-        return text.ToString();
+        return ranges;
+    }
+
+    private static bool EndsRow(byte[] data, int i, int end)
+    {
+        while (i + 2 < end)
+        {
+            int sprm = BitConverter.ToUInt16(data, i);
+            i += 2;
+            if ((sprm == 0x2417 || sprm == 0x244C) && data[i] == 1) return true;
+
+            // The operand size follows from the sprm's spra bits; variable operands carry their size.
+            i += (sprm >> 13) switch
+            {
+                0 or 1 => 1,
+                2 or 4 or 5 => 2,
+                3 => 4,
+                7 => 3,
+                _ => sprm == 0xD608 ? BitConverter.ToUInt16(data, i) + 1 : data[i] + 1
+            };
+        }
+        return false;
     }
 
     private static byte[] ReadStream(RootStorage root, string name)
