@@ -244,7 +244,7 @@ namespace iText.Layout.Element
         float ILayoutBlock.MeasureHeight(Document doc, float width, Style inherited)
         {
             var s = Resolve(inherited);
-            float content = Wrap(doc, width, s).Count * LineHeight(s);
+            float content = Wrap(doc, width - MarginLeft, s).Count * LineHeight(s);
             return MarginTop + Math.Max(content, Height ?? 0) + MarginBottom;
         }
 
@@ -252,9 +252,9 @@ namespace iText.Layout.Element
         {
             var s = Resolve(inherited);
             float y = top + MarginTop;
-            foreach (var line in Wrap(doc, width, s))
+            foreach (var line in Wrap(doc, width - MarginLeft, s))
             {
-                DrawLine(doc, line, x, y, width, s);
+                DrawLine(doc, line, x + MarginLeft, y, width - MarginLeft, s);
                 y += LineHeight(s);
             }
         }
@@ -264,10 +264,10 @@ namespace iText.Layout.Element
             var s = Resolve(inherited);
             doc.Cursor += MarginTop;
             float used = 0;
-            foreach (var line in Wrap(doc, width, s))
+            foreach (var line in Wrap(doc, width - MarginLeft, s))
             {
                 if (doc.Space < LineHeight(s) && !doc.AtPageTop) doc.NewPage();
-                DrawLine(doc, line, x, doc.Cursor, width, s);
+                DrawLine(doc, line, x + MarginLeft, doc.Cursor, width - MarginLeft, s);
                 doc.Cursor += LineHeight(s);
                 used += LineHeight(s);
             }
