@@ -1,4 +1,3 @@
-
 namespace JalroRex.Core.Services;
 
 /// <summary>

@@ -195,7 +195,7 @@ public sealed class PdfDeviceImporter
             {
                 if (item.Count > 0)
                 {
-                    var matchResult = FindCatalogMatch(item.Entry.Description);
+                    var matchResult = FindCatalogMatch(_catalog, item.Entry.Description);
 
                     if (matchResult != null)
                     {
@@ -237,12 +237,12 @@ public sealed class PdfDeviceImporter
         return detected;
     }
 
-    private (string deviceName, SystemCategory category)? FindCatalogMatch(string description)
+    internal static (string deviceName, SystemCategory category)? FindCatalogMatch(DeviceCatalog catalog, string description)
     {
         if (string.IsNullOrWhiteSpace(description))
             return null;
 
-        var mapping = _catalog.GetDeviceMapping();
+        var mapping = catalog.GetDeviceMapping();
         var desc = description.ToUpperInvariant();
 
         // The mapping is searched as a sequence, so with several partial hits the first entry in

@@ -69,12 +69,13 @@ public sealed class VectorLegendDrawingDetector
                 !p.IsClipping && Signature(p) == row.Signature && !InLegend(p, page.Number, legendAreas)));
             if (count == 0) continue;
 
-            var match = FindCatalogMatch(row.Description);
+            // Named and categorized the way the importer's text legend step does it.
+            var match = PdfDeviceImporter.FindCatalogMatch(_catalog, row.Description);
             devices.Add(new DetectedDevice
             {
                 ExtractedName = row.Description,
-                MatchedDeviceName = match?.DeviceName ?? row.Description,
-                Category = match?.Category ?? SystemCategory.General,
+                MatchedDeviceName = match?.deviceName ?? row.Description,
+                Category = match?.category ?? SystemCategory.General,
                 Count = count,
                 Confidence = match != null ? 0.95m : 0.75m,
                 DetectionMethod = DetectionMethod.VectorLegend,
@@ -85,18 +86,6 @@ public sealed class VectorLegendDrawingDetector
         }
 
         return devices;
-    }
-
-    /// <summary>
-    /// A catalog entry whose description or name equals the legend text first, then the catalog's
-    /// own alias matching.
-    /// </summary>
-    private (string DeviceName, SystemCategory Category)? FindCatalogMatch(string description)
-    {
-        if (_catalog.GetDeviceMapping().TryGetValue(description.Trim(), out var exact))
-            return exact;
-        var match = _catalog.TryMatch(description);
-        return match.IsFound ? (match.DeviceName, match.Category) : null;
     }
 
     private static bool InLegend(PdfPath path, int pageNumber, Dictionary<int, List<PdfRectangle>> legendAreas)
