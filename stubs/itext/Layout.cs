@@ -157,15 +157,19 @@ namespace iText.Layout.Element
         internal static readonly Style Default = new(PdfFontFactory.CreateFont("Helvetica"), 12f, new Color(0, 0, 0), TextAlignment.LEFT);
     }
 
-    /// <summary>Something that can be measured at a width and drawn, inside a cell or on the page.</summary>
+    /// <summary>A block added to the document.</summary>
     internal interface ILayoutBlock
+    {
+        /// <summary>Places the block at the document's cursor, starting new pages as needed.</summary>
+        void Place(Document doc, float x, float width, Style inherited);
+    }
+
+    /// <summary>What a cell holds: measured at the cell's width, then drawn inside it.</summary>
+    internal interface ICellContent
     {
         float MeasureHeight(Document doc, float width, Style inherited);
 
         void Draw(Document doc, float x, float top, float width, Style inherited);
-
-        /// <summary>Places the block at the document's cursor, starting new pages as needed.</summary>
-        void Place(Document doc, float x, float width, Style inherited);
     }
 
     /// <summary>Style, margins, padding, height and border shared by paragraphs, tables and cells.</summary>
@@ -196,7 +200,7 @@ namespace iText.Layout.Element
             _font ?? inherited.Font, _fontSize ?? inherited.FontSize, _fontColor ?? inherited.FontColor, _alignment ?? inherited.Alignment);
     }
 
-    public sealed class Paragraph : BlockElement<Paragraph>, ILayoutBlock
+    public sealed class Paragraph : BlockElement<Paragraph>, ILayoutBlock, ICellContent
     {
         private readonly string _text;
 
@@ -241,14 +245,14 @@ namespace iText.Layout.Element
             doc.DrawText(line, s.Font, s.FontSize, s.FontColor, x + offset, top + s.FontSize * 0.95f);
         }
 
-        float ILayoutBlock.MeasureHeight(Document doc, float width, Style inherited)
+        float ICellContent.MeasureHeight(Document doc, float width, Style inherited)
         {
             var s = Resolve(inherited);
             float content = Wrap(doc, width - MarginLeft, s).Count * LineHeight(s);
             return MarginTop + Math.Max(content, Height ?? 0) + MarginBottom;
         }
 
-        void ILayoutBlock.Draw(Document doc, float x, float top, float width, Style inherited)
+        void ICellContent.Draw(Document doc, float x, float top, float width, Style inherited)
         {
             var s = Resolve(inherited);
             float y = top + MarginTop;
@@ -282,7 +286,7 @@ namespace iText.Layout.Element
     }
 
     /// <summary>A PNG or JPEG picture, sized in points from its pixels until it is scaled.</summary>
-    public sealed class Image : ILayoutBlock
+    public sealed class Image : ICellContent
     {
         private readonly ImageData _data;
         private float _width, _height;
@@ -306,9 +310,9 @@ namespace iText.Layout.Element
 
         public Image SetHorizontalAlignment(HorizontalAlignment alignment) { _alignment = alignment; return this; }
 
-        float ILayoutBlock.MeasureHeight(Document doc, float width, Style inherited) => _height;
+        float ICellContent.MeasureHeight(Document doc, float width, Style inherited) => _height;
 
-        void ILayoutBlock.Draw(Document doc, float x, float top, float width, Style inherited)
+        void ICellContent.Draw(Document doc, float x, float top, float width, Style inherited)
         {
             float offset = _alignment switch
             {
@@ -317,13 +321,6 @@ namespace iText.Layout.Element
                 _ => 0
             };
             doc.DrawImage(_data, x + offset, top, _width, _height);
-        }
-
-        void ILayoutBlock.Place(Document doc, float x, float width, Style inherited)
-        {
-            if (doc.Space < _height && !doc.AtPageTop) doc.NewPage();
-            ((ILayoutBlock)this).Draw(doc, x, doc.Cursor, width, inherited);
-            doc.Cursor += _height;
         }
     }
 
@@ -334,11 +331,11 @@ namespace iText.Layout.Element
     public sealed class Cell : BlockElement<Cell>
     {
         private static readonly SolidBorder DefaultBorder = new(new Color(0, 0, 0), 0.5f);
-        private readonly List<ILayoutBlock> _content = new();
+        private readonly List<ICellContent> _content = new();
         private Color? _background;
         private VerticalAlignment _verticalAlignment = VerticalAlignment.TOP;
 
-        public Cell Add(IBlockElement element) { _content.Add((ILayoutBlock)element); return this; }
+        public Cell Add(IBlockElement element) { _content.Add((ICellContent)element); return this; }
         public Cell Add(Image image) { _content.Add(image); return this; }
         public Cell SetBackgroundColor(Color color) { _background = color; return this; }
         public Cell SetVerticalAlignment(VerticalAlignment alignment) { _verticalAlignment = alignment; return this; }
@@ -420,17 +417,6 @@ namespace iText.Layout.Element
                 x += widths[i];
             }
         }
-
-        float ILayoutBlock.MeasureHeight(Document doc, float width, Style inherited)
-        {
-            var s = Resolve(inherited);
-            var widths = Widths(width - MarginLeft - 2 * (Padding ?? 0));
-            return MarginTop + MarginBottom + 2 * (Padding ?? 0)
-                + Rows(_headerCells).Concat(Rows(_cells)).Sum(r => RowHeight(doc, r, widths, s));
-        }
-
-        void ILayoutBlock.Draw(Document doc, float x, float top, float width, Style inherited) =>
-            throw new NotSupportedException("A table inside a cell is not laid out.");
 
         void ILayoutBlock.Place(Document doc, float x, float width, Style inherited)
         {

@@ -25,40 +25,37 @@ public sealed class VectorLegendDrawingDetector
         var pages = document.GetPages().ToList();
 
         var rows = new List<LegendRow>();
-        var legendAreas = new Dictionary<int, List<PdfRectangle>>();
+        var legendAreas = new Dictionary<int, PdfRectangle>();
         foreach (var page in pages)
         {
             var lines = Lines(page);
             int heading = lines.FindIndex(l => l.Text.Contains("DEVICE LEGEND", StringComparison.OrdinalIgnoreCase));
             if (heading < 0) continue;
 
-            var paths = page.Paths.Where(p => !p.IsClipping).ToList();
+            var shapes = page.Paths.Where(p => !p.IsClipping)
+                .Select(p => (Path: p, Box: p.GetBoundingRectangle()))
+                .Where(s => s.Box.HasValue)
+                .Select(s => (s.Path, Box: s.Box!.Value))
+                .ToList();
             var pageRows = new List<LegendRow>();
-            // Rows run down from the heading to the first line without a symbol to its left.
+            // Rows run down from the heading to the first line without a symbol just to its left.
             foreach (var line in lines.Skip(heading + 1))
             {
-                var symbol = paths
-                    .Select(p => p.GetBoundingRectangle())
-                    .Where(r => r.HasValue && r.Value.Right <= line.Left && line.Left - r.Value.Right < 60
-                        && r.Value.Centroid.Y >= line.Bottom - 4 && r.Value.Centroid.Y <= line.Top + 4)
-                    .Select(r => r!.Value)
-                    .OrderBy(r => line.Left - r.Right)
-                    .Cast<PdfRectangle?>()
+                var symbol = shapes
+                    .Where(s => s.Box.Right <= line.Left && line.Left - s.Box.Right < 60
+                        && s.Box.Centroid.Y >= line.Bottom - 4 && s.Box.Centroid.Y <= line.Top + 4)
+                    .OrderBy(s => line.Left - s.Box.Right)
                     .FirstOrDefault();
-                if (symbol == null) break;
-
-                var path = paths.First(p => p.GetBoundingRectangle() == symbol);
-                pageRows.Add(new LegendRow(line.Text, Signature(path), symbol.Value));
+                if (symbol.Path == null) break;
+                pageRows.Add(new LegendRow(line.Text, Signature(symbol.Path), symbol.Box));
             }
             if (pageRows.Count == 0) continue;
 
-            var head = lines[heading];
-            var last = lines[heading + pageRows.Count];
-            legendAreas[page.Number] = new List<PdfRectangle>
-            {
-                new(Math.Min(head.Left, pageRows.Min(r => r.Symbol.Left)), last.Bottom - 4,
-                    Math.Max(head.Right, lines.Skip(heading).Take(pageRows.Count + 1).Max(l => l.Right)), head.Top + 4)
-            };
+            // The legend's area: its heading and rows with their symbols.
+            var legendLines = lines.Skip(heading).Take(pageRows.Count + 1).ToList();
+            legendAreas[page.Number] = new PdfRectangle(
+                Math.Min(legendLines.Min(l => l.Left), pageRows.Min(r => r.Symbol.Left)), legendLines[^1].Bottom - 4,
+                legendLines.Max(l => l.Right), legendLines[0].Top + 4);
             rows.AddRange(pageRows);
         }
 
@@ -88,12 +85,12 @@ public sealed class VectorLegendDrawingDetector
         return devices;
     }
 
-    private static bool InLegend(PdfPath path, int pageNumber, Dictionary<int, List<PdfRectangle>> legendAreas)
+    private static bool InLegend(PdfPath path, int pageNumber, Dictionary<int, PdfRectangle> legendAreas)
     {
         var box = path.GetBoundingRectangle();
-        return box.HasValue && legendAreas.TryGetValue(pageNumber, out var areas)
-            && areas.Any(a => a.Left <= box.Value.Centroid.X && box.Value.Centroid.X <= a.Right
-                && a.Bottom <= box.Value.Centroid.Y && box.Value.Centroid.Y <= a.Top);
+        return box.HasValue && legendAreas.TryGetValue(pageNumber, out var area)
+            && area.Left <= box.Value.Centroid.X && box.Value.Centroid.X <= area.Right
+            && area.Bottom <= box.Value.Centroid.Y && box.Value.Centroid.Y <= area.Top;
     }
 
     /// <summary>The path's size, rounded to whole points, and the count of each kind of segment.</summary>
