@@ -136,13 +136,15 @@ public sealed class DocumentTextExtractor
             bool compressed = (fcCompressed & 0x40000000) != 0;
             int fc = (int)(fcCompressed & 0x3FFFFFFF);
 
-            for (int k = 0; k < cpEnd - cpStart; k++)
+            int chars = cpEnd - cpStart;
+            var piece = compressed
+                ? encoding.GetString(wordDocument, fc / 2, chars)
+                : Encoding.Unicode.GetString(wordDocument, fc, chars * 2);
+            for (int k = 0; k < piece.Length; k++)
             {
+                // A cell mark's own file offset tells whether its paragraph ends a table row.
                 int offset = compressed ? fc / 2 + k : fc + 2 * k;
-                char c = compressed
-                    ? encoding.GetString(wordDocument, offset, 1)[0]
-                    : (char)BitConverter.ToUInt16(wordDocument, offset);
-                AppendPlain(text, c, rowEnds.Any(r => r.Start <= offset && offset < r.End));
+                AppendPlain(text, piece[k], piece[k] == '\a' && rowEnds.Any(r => r.Start <= offset && offset < r.End));
             }
         }
 
