@@ -182,7 +182,7 @@ namespace iText.IO.Image
 
     public static class ImageDataFactory
     {
-        /// <summary>Reads a PNG or JPEG file; any other file throws.</summary>
+        /// <summary>Reads a PNG, JPEG, BMP or GIF file; any other file throws.</summary>
         public static ImageData Create(string filename)
         {
             var b = File.ReadAllBytes(filename);
@@ -203,7 +203,18 @@ namespace iText.IO.Image
                 }
             }
 
-            throw new NotSupportedException($"Not a PNG or JPEG image: {filename}");
+            // BMP and GIF: SkiaSharp decodes the file, and it goes on as PNG.
+            if ((b.Length > 2 && b[0] == 'B' && b[1] == 'M') || (b.Length > 4 && b[0] == 'G' && b[1] == 'I' && b[2] == 'F' && b[3] == '8'))
+            {
+                using var bitmap = SkiaSharp.SKBitmap.Decode(b);
+                if (bitmap != null)
+                {
+                    using var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                    return new ImageData(png.ToArray(), true, bitmap.Width, bitmap.Height);
+                }
+            }
+
+            throw new NotSupportedException($"Not a PNG, JPEG, BMP or GIF image: {filename}");
         }
 
         private static int BigEndian(byte[] b, int offset, int count)

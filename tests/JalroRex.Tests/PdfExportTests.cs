@@ -98,11 +98,18 @@ public sealed class PdfExportTests : IDisposable
 
         _app.Settings.Current.Branding.LogoPath = logo;
         _pdf.ExportCustomerProposal(_app.PathFor("with-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
+        var bmpLogo = _app.PathFor("logo.bmp");
+        File.WriteAllBytes(bmpLogo, Convert.FromBase64String(
+            "Qk1GAAAAAAAAADYAAAAoAAAAAgAAAAIAAAABABgAAAAAABAAAAATCwAAEwsAAAAAAAAAAAAAAAD//wAAAAAAAP//AAAAAA=="));
+        _app.Settings.Current.Branding.LogoPath = bmpLogo;
+        _pdf.ExportCustomerProposal(_app.PathFor("with-bmp-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
         _app.Settings.Current.Branding.LogoPath = _app.PathFor("missing.png");
         _pdf.ExportCustomerProposal(_app.PathFor("without-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
 
         using (var withLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("with-logo.pdf")))
             Assert.Single(withLogo.GetPage(1).GetImages());
+        using (var withBmpLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("with-bmp-logo.pdf")))
+            Assert.Single(withBmpLogo.GetPage(1).GetImages());
         using (var withoutLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("without-logo.pdf")))
             Assert.Empty(withoutLogo.GetPage(1).GetImages());
     }

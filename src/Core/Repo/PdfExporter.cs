@@ -1002,7 +1002,7 @@ public sealed class PdfExporter
         private Cell CreateHeaderCell(string text, TextAlignment alignment = TextAlignment.LEFT)
         {
             return new Cell()
-                .Add(new Paragraph(text).SetFont(_boldFont).SetFontSize(10))
+                .Add(new Paragraph(text).SetFont(_boldFont).SetFontSize(10).SetTextAlignment(alignment))
                 .SetBackgroundColor(ColorConstants.LIGHT_GRAY)
                 .SetPadding(6);
         }
@@ -1232,7 +1232,7 @@ public sealed class PdfExporter
             // constructor.
             var boldFont = PdfExporter.CreateBoldFont();
             return new Cell()
-                .Add(new Paragraph(text).SetFont(boldFont).SetFontSize(9))
+                .Add(new Paragraph(text).SetFont(boldFont).SetFontSize(9).SetTextAlignment(alignment))
                 .SetBackgroundColor(ColorConstants.LIGHT_GRAY)
                 .SetPadding(4);
         }
