@@ -95,22 +95,21 @@ public sealed class PdfExportTests : IDisposable
         var logo = _app.PathFor("logo.png");
         File.WriteAllBytes(logo, Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAgAAAAECAIAAAA8r+mnAAAAEUlEQVR4nGM4ISeHFTFQTwIAbv4ggUBHKgEAAAAASUVORK5CYII="));
-
-        _app.Settings.Current.Branding.LogoPath = logo;
-        _pdf.ExportCustomerProposal(_app.PathFor("with-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
         var bmpLogo = _app.PathFor("logo.bmp");
         File.WriteAllBytes(bmpLogo, Convert.FromBase64String(
             "Qk1GAAAAAAAAADYAAAAoAAAAAgAAAAIAAAABABgAAAAAABAAAAATCwAAEwsAAAAAAAAAAAAAAAD//wAAAAAAAP//AAAAAA=="));
-        _app.Settings.Current.Branding.LogoPath = bmpLogo;
-        _pdf.ExportCustomerProposal(_app.PathFor("with-bmp-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
-        _app.Settings.Current.Branding.LogoPath = _app.PathFor("missing.png");
-        _pdf.ExportCustomerProposal(_app.PathFor("without-logo.pdf"), _app.Settings.Current, p, r, pricing, scope, totals);
 
-        using (var withLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("with-logo.pdf")))
-            Assert.Single(withLogo.GetPage(1).GetImages());
-        using (var withBmpLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("with-bmp-logo.pdf")))
-            Assert.Single(withBmpLogo.GetPage(1).GetImages());
-        using (var withoutLogo = UglyToad.PdfPig.PdfDocument.Open(_app.PathFor("without-logo.pdf")))
-            Assert.Empty(withoutLogo.GetPage(1).GetImages());
+        List<UglyToad.PdfPig.Content.IPdfImage> FirstPageImages(string logoPath)
+        {
+            var output = _app.PathFor(Path.GetFileName(logoPath) + ".pdf");
+            _app.Settings.Current.Branding.LogoPath = logoPath;
+            _pdf.ExportCustomerProposal(output, _app.Settings.Current, p, r, pricing, scope, totals);
+            using var document = UglyToad.PdfPig.PdfDocument.Open(output);
+            return document.GetPage(1).GetImages().ToList();
+        }
+
+        Assert.Single(FirstPageImages(logo));
+        Assert.Single(FirstPageImages(bmpLogo));
+        Assert.Empty(FirstPageImages(_app.PathFor("missing.png")));
     }
 }
