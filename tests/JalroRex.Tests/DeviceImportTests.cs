@@ -84,6 +84,7 @@ public sealed class DeviceImportTests : IDisposable
             new[] { ("Dome Security Camera", SystemCategory.CCTV, 12m, "ea") },
             items.Take(1).Select(i => (i.Description, i.Category, i.Quantity, i.Unit)));
         Assert.Equal(3, items.Count);
+        Assert.True(result.IsComplete);
     }
 
     [Fact]
@@ -147,31 +148,49 @@ public sealed class DeviceImportTests : IDisposable
     {
         var path = Docx("legend.docx", new[]
         {
-            "SYMBOL LEGEND", "CR = CARD READER", "SD - SMOKE DETECTOR", "PB – PANIC BUTTON", "GB: GLASS BREAK", "DC   DOOR CONTACT",
+            "SYMBOL LEGEND", "CR = CARD READER", "SD - SMOKE DETECTOR ADDRESSABLE", "PB – PANIC BUTTON", "GB: GLASS BREAK", "DC   DOOR CONTACT", "DH = DOOR HOLDER",
             "GENERAL NOTES", "AP = ACCESS POINT",
-            "CR CR-2 SCR CRT SD SD PB GB DC DC DC AP",
+            "CR CR-2 SCR CRT SD SD PB GB DC DC DC DH AP",
         }, Array.Empty<string[]>());
 
         var result = await _importer.ImportFromDocumentAsync(path);
 
         var legend = result.DetectedDevices.Where(d => d.DetectionMethod == DetectionMethod.TextLegend)
-            .Select(d => (d.SourceText, d.Count)).OrderBy(d => d.SourceText);
+            .Select(d => (d.SourceText, d.MatchedDeviceName, d.Count)).OrderBy(d => d.SourceText);
         Assert.Equal(new[]
         {
-            ("CR = CARD READER", 2), ("DC = DOOR CONTACT", 3), ("GB = GLASS BREAK", 1), ("PB = PANIC BUTTON", 1), ("SD = SMOKE DETECTOR", 2),
+            ("CR = CARD READER", "Card Reader", 2), ("DC = DOOR CONTACT", "Contact Sensor", 3), ("DH = DOOR HOLDER", "DOOR HOLDER", 1), ("GB = GLASS BREAK", "Glass Break Sensor", 1),
+            ("PB = PANIC BUTTON", "Panic Button", 1), ("SD = SMOKE DETECTOR ADDRESSABLE", "Smoke Detector", 2),
         }, legend);
     }
 
     [Fact]
     public async Task PatternMatchingCountsExplicitCountsAndRanges()
     {
-        var path = Pdf("notes.pdf", new[] { new[] { "Install 15x CAM at the loading dock.", "Motion sensors PIR1-PIR8 on level two." } });
+        var path = Pdf("notes.pdf", new[]
+        {
+            new[] { "Install 15x CAM at the loading dock.", "Motion sensors PIR1-PIR8 on level two and PIR21 to PIR24 on level three.",
+                "Mount 5 pieces of PTZ at the gate.", "Speakers SPK0-SPK3 in the hall." },
+        });
 
         var result = await _importer.ImportFromDocumentAsync(path);
 
         Assert.Contains("No legend found. Falling back to pattern matching...", result.Warnings);
-        Assert.Contains(("Camera", SystemCategory.CCTV, 15), Summary(result));
-        Assert.Contains(("PIR Motion Sensor", SystemCategory.Intrusion, 8), Summary(result));
+        Assert.Contains("✓ Pattern matching found 5 additional device(s)", result.Warnings);
+        Assert.Equal(new[]
+        {
+            ("Camera", SystemCategory.CCTV, 15), ("PIR Motion Sensor", SystemCategory.Intrusion, 12),
+            ("PTZ Camera", SystemCategory.CCTV, 5), ("Speaker", SystemCategory.Audio, 4),
+        }, Summary(result).OrderBy(d => d.Item1));
+    }
+
+    [Fact]
+    public void CatalogTakesTheNameThatStartsEarliestAndTheLongerAliasThere()
+    {
+        var catalog = new DeviceCatalog();
+
+        Assert.Equal(new[] { "Smoke Detector", "Heat Detector", "PTZ Camera", "Card Reader" },
+            new[] { "Smoke Detector", "HEAT_DETECTOR", "PTZ Camera", "CARD_READER" }.Select(n => catalog.TryMatch(n).DeviceName));
     }
 
     [Fact]

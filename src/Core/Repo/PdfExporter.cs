@@ -73,9 +73,10 @@ public sealed class PdfExporter
         IReadOnlyList<ScopeItem> scope,
         TotalsSnapshot totals)
     {
-        // Path.GetDirectoryName returns null for a root path or a bare root. The null-forgiving
-        // operator does not guard that case, so CreateDirectory would then throw.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        // The full path gives a bare file name its folder. Path.GetDirectoryName returns null for a
+        // root path or a bare root. The null-forgiving operator does not guard that case, so
+        // CreateDirectory would then throw.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         // Check if split by category is enabled
         if (pricing?.ProposalDisplay?.SplitProposalsByCategory == true)
@@ -245,7 +246,7 @@ public sealed class PdfExporter
         IReadOnlyList<ScopeItem> scope,
         TotalsSnapshot totals)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
         var doc = new InternalBreakdownGenerator(settings, project, revision, pricing, scope, totals);
         doc.Generate(outputPath);
         return outputPath;
@@ -1158,8 +1159,6 @@ public sealed class PdfExporter
             for (int i = 0; i < 4; i++) table.AddCell(new Cell().SetBorder(iTextBorders.Border.NO_BORDER));
             table.AddCell(new Cell().Add(new Paragraph(FormatMoney(subtotal)).SetFont(_boldFont).SetTextAlignment(TextAlignment.RIGHT)).SetPadding(4).SetFontSize(9));
 
-            // Programming fee is not listed here, although it is in the customer totals block. The
-            // printed rows may not add up to the grand total shown.
             if (_totals.CadFee > 0)
             {
                 table.AddCell(new Cell().Add(new Paragraph("CAD / As-Built Fee")).SetPadding(4).SetFontSize(9));
@@ -1171,6 +1170,12 @@ public sealed class PdfExporter
                 table.AddCell(new Cell().Add(new Paragraph("Administrative Fee")).SetPadding(4).SetFontSize(9));
                 for (int i = 0; i < 4; i++) table.AddCell(new Cell().SetBorder(iTextBorders.Border.NO_BORDER));
                 table.AddCell(new Cell().Add(new Paragraph(FormatMoney(_totals.AdminFee)).SetTextAlignment(TextAlignment.RIGHT)).SetPadding(4).SetFontSize(9));
+            }
+            if (_totals.ProgrammingFee > 0)
+            {
+                table.AddCell(new Cell().Add(new Paragraph("Programming Fee")).SetPadding(4).SetFontSize(9));
+                for (int i = 0; i < 4; i++) table.AddCell(new Cell().SetBorder(iTextBorders.Border.NO_BORDER));
+                table.AddCell(new Cell().Add(new Paragraph(FormatMoney(_totals.ProgrammingFee)).SetTextAlignment(TextAlignment.RIGHT)).SetPadding(4).SetFontSize(9));
             }
             if (_totals.Tax > 0)
             {

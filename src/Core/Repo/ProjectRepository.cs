@@ -337,6 +337,10 @@ WHERE project_id=$project_id;";
                 renameCmd.Parameters.AddWithValue("$id", targetRev.RevisionId);
                 renameCmd.ExecuteNonQuery();
             }
+            // The returned header carries what was just written.
+            targetRev.RevisionNumber = rp.Revision.RevisionNumber;
+            targetRev.RevisionName = rp.Revision.RevisionName;
+            targetRev.CreatedUtc = rp.Revision.CreatedUtc;
 
             foreach (var it in rp.ScopeItems ?? new List<ScopeItem>())
             {

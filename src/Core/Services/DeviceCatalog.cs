@@ -68,18 +68,25 @@ namespace JalroRex.Core.Services
                 }
             }
 
-            // Try alias matching
+            // Try alias matching: the alias found earliest in the name wins, and at the same place
+            // the longer one, so "SMOKE DETECTOR" is not taken for the PIR entry's "DETECTOR".
+            DeviceMapping? best = null;
+            string bestAlias = string.Empty;
+            int bestAt = int.MaxValue;
             foreach (var (key, mapping_) in _mappings)
             {
                 foreach (var alias in mapping_.Aliases)
                 {
-                    if (normalized.Contains(alias, StringComparison.OrdinalIgnoreCase))
-                    {
-                        // Confidence is the fixed value of the mapping, no matter how loose the
-                        // substring match was.
-                        return CreateMatch(mapping_, alias, isFound: true);
-                    }
+                    int at = normalized.IndexOf(alias, StringComparison.OrdinalIgnoreCase);
+                    if (at >= 0 && (at < bestAt || (at == bestAt && alias.Length > bestAlias.Length)))
+                        (best, bestAlias, bestAt) = (mapping_, alias, at);
                 }
+            }
+            if (best != null)
+            {
+                // Confidence is the fixed value of the mapping, no matter how loose the
+                // substring match was.
+                return CreateMatch(best, bestAlias, isFound: true);
             }
 
             // Unmatched names give IsFound false with an empty DeviceName and a Confidence of 0.
@@ -169,8 +176,8 @@ namespace JalroRex.Core.Services
         /// </summary>
         private static Dictionary<string, DeviceMapping> InitializeMappings()
         {
-            // Entry order matters for the substring search in TryMatch: an alias listed under an
-            // earlier entry takes priority over a later one.
+            // Entry order matters for the substring search in TryMatch only between aliases of the
+            // same length found at the same place: the earlier entry's takes priority.
             return new Dictionary<string, DeviceMapping>(StringComparer.OrdinalIgnoreCase)
             {
                 // CCTV Devices

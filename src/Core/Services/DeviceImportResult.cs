@@ -48,7 +48,7 @@ namespace JalroRex.Core.Services
         /// Whether import completed successfully.
         /// Returns true only if no errors and all devices are either confirmed or don't require review.
         /// </summary>
-        public bool IsComplete => Errors.Count == 0 && ConfirmedDevices + DetectedDevices.FindAll(d => !d.RequiresReview).Count == TotalDevicesDetected;
+        public bool IsComplete => Errors.Count == 0 && ReviewRequired == 0;
 
         /// <summary>
         /// Timestamp of import.

@@ -28,21 +28,23 @@ public sealed class DevicePatternMatcher
             return new List<DetectedDevice>();
 
         var results = new List<DetectedDevice>();
+        // A detector's finds are kept only for devices that no earlier detector found, so a device
+        // counted by a range or an explicit count is not counted again as a plain mention.
+        void AddNew(List<DetectedDevice> found) =>
+            results.AddRange(found.Where(d => !results.Any(r => r.MatchedDeviceName == d.MatchedDeviceName && r.Category == d.Category)).ToList());
 
         // Pattern 1: Explicit ranges with dash/hyphen (e21-e40)
-        results.AddRange(DetectRangePatterns(text));
+        AddNew(DetectRangePatterns(text));
 
         // Pattern 2: Sequential numbering (e0, e1, e2, ... e30)
-        results.AddRange(DetectSequentialPatterns(text));
+        AddNew(DetectSequentialPatterns(text));
 
         // Pattern 3: Count patterns (15x e0, 5 pieces of e30)
-        results.AddRange(DetectCountPatterns(text));
+        AddNew(DetectCountPatterns(text));
 
         // Pattern 4: Simple mentions without count (e0, e30, e132)
-        results.AddRange(DetectSimpleDevices(text));
+        AddNew(DetectSimpleDevices(text));
 
-        // The four detectors run independently and nothing removes overlaps between them, so the
-        // same device can appear once per detector with different counts and confidences.
         return results;
     }
 
@@ -50,8 +52,8 @@ public sealed class DevicePatternMatcher
     {
         var results = new List<DetectedDevice>();
 
-        // Matches: e21-e40, tadf1-tadf200, e1–e100, e21-40
-        var rangePatternHyphen = @"([a-z]+)\s*(\d+)\s*[-–to]\s*([a-z]+)?\s*(\d+)";
+        // Matches: e21-e40, tadf1-tadf200, e1–e100, e21-40, e21 to e40
+        var rangePatternHyphen = @"([a-z]+)\s*(\d+)\s*(?:-|–|to)\s*([a-z]+)?\s*(\d+)";
         // Captures the same shape as the hyphen pattern without spaces; the match on ExtractedName
         // and Category keeps a range found by both from being added twice.
         var rangePatternUnderscore = @"([a-z]+)(\d+)[-–]([a-z]+)?(\d+)";
@@ -70,9 +72,9 @@ public sealed class DevicePatternMatcher
                     var prefix2 = match.Groups[3].Value?.Trim() ?? prefix;
                     var endNum = int.TryParse(match.Groups[4].Value, out var m) ? m : 0;
 
-                    // A range starting or ending at zero is dropped, so "e0-e20" yields nothing
-                    // here; a reversed range such as "e40-e21" is also dropped.
-                    if (startNum > 0 && endNum > 0 && endNum >= startNum)
+                    // A range may start at zero, so "e0-e20" gives 21; one ending at zero and a
+                    // reversed range such as "e40-e21" are dropped.
+                    if (startNum >= 0 && endNum > 0 && endNum >= startNum)
                     {
                         // Inclusive count: "e21-e40" gives 40 - 21 + 1 = 20.
                         var count = endNum - startNum + 1;
@@ -130,9 +132,8 @@ public sealed class DevicePatternMatcher
 
         foreach (var (prefix, numbers) in deviceGroups)
         {
-            // The threshold counts raw matches, repeats included, so three mentions of "e5" pass
-            // here but form a single-item run.
-            if (numbers.Count >= 3) // At least 3 mentions to be confident
+            // The threshold counts distinct numbers, so three mentions of "e5" are not a run.
+            if (numbers.Distinct().Count() >= 3) // At least 3 numbers to be confident
             {
                 // Sorting comes before Distinct, so repeats are removed and the count covers
                 // distinct numbers only: "e1, e2, e2, e3" counts 3.
@@ -193,7 +194,7 @@ public sealed class DevicePatternMatcher
         // Patterns: 15x e0, 5 pieces of tadf1, 10 units e30
         var patterns = new[]
         {
-            @"(\d+)\s*(?:x|of|piece|pieces|units?)?\s+(\w+)",  // "15x e0", "5 pieces of tadf1"
+            @"(\d+)\s*(?:x|of|(?:pieces?|units?)(?:\s+of)?)?\s+(\w+)",  // "15x e0", "5 pieces of tadf1"
             @"(\w+)\s*x\s*(\d+)",  // "e0 x 15"
         };
 

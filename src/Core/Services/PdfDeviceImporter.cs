@@ -143,11 +143,11 @@ public sealed class PdfDeviceImporter
 
             // Step 4: Fallback to pattern matching
             var patternDevices = _patternMatcher.ExtractDevices(fullText);
-            // A pattern hit is added only when no device of the same name, ignoring case, was
-            // found already, so legend counts keep precedence.
+            // A pattern hit is added only when the legend found no device of the same name,
+            // ignoring case, so legend counts keep precedence; two ranges of one device both count.
             foreach (var patternDevice in patternDevices)
             {
-                if (!result.DetectedDevices.Any(d => d.MatchedDeviceName.Equals(patternDevice.MatchedDeviceName, StringComparison.OrdinalIgnoreCase)))
+                if (!legendDevices.Any(d => d.MatchedDeviceName.Equals(patternDevice.MatchedDeviceName, StringComparison.OrdinalIgnoreCase)))
                     result.DetectedDevices.Add(patternDevice);
             }
 
@@ -245,20 +245,22 @@ public sealed class PdfDeviceImporter
         var mapping = catalog.GetDeviceMapping();
         var desc = description.ToUpperInvariant();
 
-        // The mapping is searched as a sequence, so with several partial hits the first entry in
-        // the mapping's order wins.
         var exactMatch = mapping.FirstOrDefault(e =>
             e.Key.Equals(desc, StringComparison.OrdinalIgnoreCase));
         if (exactMatch.Value.DeviceName != null)
             return exactMatch.Value;
 
-        // Matches either way: the description contains a key, or a key contains the description's
-        // first word. For "SMOKE DETECTOR ADDRESSABLE" any key containing "SMOKE" matches.
-        var partialMatch = mapping.FirstOrDefault(e =>
-            desc.Contains(e.Key.ToUpperInvariant()) ||
-            e.Key.ToUpperInvariant().Contains(desc.Split(' ')[0]));
+        // The longest key that the description contains wins, so "SMOKE DETECTOR ADDRESSABLE"
+        // takes "SMOKE DETECTOR" and not "DETECTOR"; only with none do the keys that contain the
+        // description's first word match, and only when they all name one device.
+        var partialMatch = mapping.Where(e => desc.Contains(e.Key.ToUpperInvariant()))
+            .OrderByDescending(e => e.Key.Length).FirstOrDefault();
         if (partialMatch.Value.DeviceName != null)
             return partialMatch.Value;
+
+        var byFirstWord = mapping.Where(e => e.Key.ToUpperInvariant().Contains(desc.Split(' ')[0])).Select(e => e.Value).Distinct().ToList();
+        if (byFirstWord.Count == 1)
+            return byFirstWord[0];
 
         return null;
     }

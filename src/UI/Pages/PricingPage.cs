@@ -239,13 +239,14 @@ public partial class PricingPage : Page
 
     /// <summary>
     /// Any text that cannot be parsed becomes 0 rather than an error. Blank text also becomes 0.
-    /// The invariant culture is tried first because LoadPricing writes values with it. For example,
-    /// "7.25" gives 7.25 and "abc" gives 0.
+    /// The invariant culture is tried first because LoadPricing writes values with it, but without
+    /// thousands separators, so a comma decimal such as "7,25" falls through to the current
+    /// culture. For example, "7.25" gives 7.25 and "abc" gives 0.
     /// </summary>
     private static decimal ParseDecimal(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
-        if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v)) return v;
+        if (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var v)) return v;
         if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture,   out v)) return v;
         return 0m;
     }

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using JalroRex.Core.Models;
@@ -75,7 +76,8 @@ public partial class ProposalPage : Page
     {
         if (_ctx.Revision is null || _pricing is null) return;
 
-        PushUIToModel();
+        try { PushUIToModel(); }
+        catch (FormatException ex) { MessageBox.Show(ex.Message, "JALROREX"); return; }
 
         _services.Projects.SavePricing(_ctx.Revision.RevisionId, _pricing);
         MessageBox.Show("Proposal display settings saved.", "JALROREX");
@@ -117,10 +119,12 @@ public partial class ProposalPage : Page
     private static decimal? ParseOptionalDecimal(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        // Text that fails to parse becomes null, the same as an empty box, so a mistyped charge is
-        // cleared on save without any message. Parsing uses the current culture, so "1,5" reads
-        // differently across locales.
-        return decimal.TryParse(text, out var val) ? val : null;
+        // The boxes are filled with the current culture, so they are read back with it, a currency
+        // sign included. Text that still fails to parse stops the save with a message instead of
+        // clearing the stored charge.
+        return decimal.TryParse(text, NumberStyles.Currency, CultureInfo.CurrentCulture, out var val)
+            ? val
+            : throw new FormatException($"\"{text}\" is not a valid programming charge.");
     }
 
     private void ExportCustomer_Click(object sender, RoutedEventArgs e)
@@ -147,7 +151,8 @@ public partial class ProposalPage : Page
 
         // Screen settings are pushed and saved only after the user confirms a file name, so
         // cancelling the dialog leaves stored pricing untouched.
-        PushUIToModel();
+        try { PushUIToModel(); }
+        catch (FormatException ex) { MessageBox.Show(ex.Message, "JALROREX"); return; }
         if (_pricing != null)
         {
             _services.Projects.SavePricing(_ctx.Revision.RevisionId, _pricing);

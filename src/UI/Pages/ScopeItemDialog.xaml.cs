@@ -79,11 +79,11 @@ namespace JalroRex.UI.Pages
         /// <summary>
         /// Invariant culture is tried first, so "1.5" always reads as one and a half even where the
         /// comma is the decimal mark; only text the invariant parse rejects falls back to the
-        /// current culture. NumberStyles.Any also accepts thousands separators, currency symbols
-        /// and a leading minus.
+        /// current culture. The invariant parse takes no thousands separators, so "1,5" reaches
+        /// the current culture; NumberStyles.Any also accepts currency symbols and a leading minus.
         /// </summary>
         private static bool TryReadDecimal(string text, out decimal value) =>
-            decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value)
+            decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)
             || decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
 
         private void Cancel_Click(object sender, RoutedEventArgs e)

@@ -240,6 +240,9 @@ public partial class ScopePage : Page
         // Reloading rebuilds _originalIds from storage. Without it, the next save would compare
         // against the old set and miss deletions of items added in this session.
         LoadItems();
+        // The reload replaced every item, so an open edit drawer is pointed at the new instance.
+        if (_editingTarget is not null)
+            _editingTarget = _items.FirstOrDefault(i => i.ItemId == _editingTarget.ItemId);
         _view?.Refresh();
         UpdateTotalsSummary();
 
@@ -475,6 +478,8 @@ public partial class ScopePage : Page
         Drawer.Visibility = Visibility.Collapsed;
         DrawerCol.Width = new GridLength(0);
         _editingTarget = null;
+        // Clearing the selection lets a click on the same item open the drawer again.
+        ItemsList.SelectedItem = null;
     }
 
     /// <summary>

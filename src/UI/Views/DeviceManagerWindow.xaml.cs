@@ -37,9 +37,9 @@ public partial class DeviceManagerWindow : Window
     private void PopulateForm(SavedDevice device)
     {
         NameTxt.Text = device.Name;
-        // Category is a string while the combo holds ComboBoxItem entries, so this assignment may
-        // not select any item.
-        CategoryCombo.SelectedItem = device.Category;
+        // Category is a string while the combo holds ComboBoxItem entries, so the item with that
+        // text is selected.
+        CategoryCombo.SelectedItem = CategoryCombo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == device.Category);
         MaterialCostTxt.Text = device.MaterialBaseCost.ToString();
         MarkupTxt.Text = device.MaterialMarkupPercent.ToString();
         LaborTaskTxt.Text = device.LaborTask;
