@@ -14,8 +14,8 @@ namespace JalroRex.UI.Pages;
 
 /// <summary>
 /// Editing surface for the per-revision pricing envelope.
-/// Loads <see cref="ProjectsService.GetPricing"/>, edits in memory, then calls
-/// <see cref="ProjectsService.SavePricing"/>. The whole page is disabled unless
+/// Loads <see cref="Core.Repo.ProjectRepository.GetPricing"/>, edits in memory, then calls
+/// <see cref="Core.Repo.ProjectRepository.SavePricing"/>. The whole page is disabled unless
 /// the current session holds an active license.
 /// </summary>
 public partial class PricingPage : Page
