@@ -73,13 +73,13 @@ namespace JalroRex.Core.Services
             DeviceMapping? best = null;
             string bestAlias = string.Empty;
             int bestAt = int.MaxValue;
-            foreach (var (key, mapping_) in _mappings)
+            foreach (var (key, candidate) in _mappings)
             {
-                foreach (var alias in mapping_.Aliases)
+                foreach (var alias in candidate.Aliases)
                 {
                     int at = normalized.IndexOf(alias, StringComparison.OrdinalIgnoreCase);
                     if (at >= 0 && (at < bestAt || (at == bestAt && alias.Length > bestAlias.Length)))
-                        (best, bestAlias, bestAt) = (mapping_, alias, at);
+                        (best, bestAlias, bestAt) = (candidate, alias, at);
                 }
             }
             if (best != null)

@@ -56,9 +56,9 @@ public sealed class DevicePatternMatcher
         var rangePatternHyphen = @"([a-z]+)\s*(\d+)\s*(?:-|–|to)\s*([a-z]+)?\s*(\d+)";
         // Captures the same shape as the hyphen pattern without spaces; the match on ExtractedName
         // and Category keeps a range found by both from being added twice.
-        var rangePatternUnderscore = @"([a-z]+)(\d+)[-–]([a-z]+)?(\d+)";
+        var rangePatternNoSpaces = @"([a-z]+)(\d+)[-–]([a-z]+)?(\d+)";
 
-        foreach (var pattern in new[] { rangePatternHyphen, rangePatternUnderscore })
+        foreach (var pattern in new[] { rangePatternHyphen, rangePatternNoSpaces })
         {
             var matches = Regex.Matches(text, pattern, RegexOptions.IgnoreCase);
             foreach (Match match in matches)
