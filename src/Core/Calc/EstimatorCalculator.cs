@@ -224,9 +224,7 @@ public sealed class EstimatorCalculator
         var tax = pricing.Tax;
         if (tax is null || !tax.Enabled) return 0m;
 
-        const decimal percentPerPercent = 100.0m;
-
-        decimal taxRate = tax.TaxRatePercent / percentPerPercent;
+        decimal taxRate = tax.TaxRatePercent / 100m;
         if (taxRate <= 0m) return 0m;
 
         decimal taxable = 0m;
