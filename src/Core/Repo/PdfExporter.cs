@@ -10,7 +10,6 @@ using iText.Layout;
 using iText.Layout.Element;
 using iText.Layout.Properties;
 using JalroRex.Core.Models;
-using iTextTextAlignment = iText.Layout.Properties.TextAlignment;
 using iTextBorders = iText.Layout.Borders;
 
 namespace JalroRex.Core.Repo;
@@ -541,10 +540,10 @@ public sealed class PdfExporter
             table.SetBorder(new iTextBorders.SolidBorder(ColorConstants.LIGHT_GRAY, 1));
 
             table.AddHeaderCell(CreateHeaderCell("Category"));
-            if (_display.ShowCategoryPrices) table.AddHeaderCell(CreateHeaderCell("Total", iTextTextAlignment.RIGHT));
-            if (_display.ShowCategoryItemCount) table.AddHeaderCell(CreateHeaderCell("Items", iTextTextAlignment.CENTER));
-            if (_display.ShowCategoryQuantity) table.AddHeaderCell(CreateHeaderCell("Qty", iTextTextAlignment.RIGHT));
-            if (_display.ShowCategoryLaborHours) table.AddHeaderCell(CreateHeaderCell("Hours", iTextTextAlignment.RIGHT));
+            if (_display.ShowCategoryPrices) table.AddHeaderCell(CreateHeaderCell("Total", TextAlignment.RIGHT));
+            if (_display.ShowCategoryItemCount) table.AddHeaderCell(CreateHeaderCell("Items", TextAlignment.CENTER));
+            if (_display.ShowCategoryQuantity) table.AddHeaderCell(CreateHeaderCell("Qty", TextAlignment.RIGHT));
+            if (_display.ShowCategoryLaborHours) table.AddHeaderCell(CreateHeaderCell("Hours", TextAlignment.RIGHT));
 
             // If splitting by category, only show that category; otherwise show all
             var categoriesToShow = _splitCategory.HasValue 
@@ -652,28 +651,28 @@ public sealed class PdfExporter
                     // Header
                     if (_display.ShowLineItemQuantity)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Qty", iTextTextAlignment.RIGHT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Qty", TextAlignment.RIGHT));
                     }
-                    itemTable.AddHeaderCell(CreateHeaderCell("Description", iTextTextAlignment.LEFT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Description", TextAlignment.LEFT));
                     if (_display.ShowLineItemLaborTask)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Labor Task", iTextTextAlignment.LEFT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Labor Task", TextAlignment.LEFT));
                     }
                     if (_display.ShowLineItemLaborHours)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Hrs", iTextTextAlignment.RIGHT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Hrs", TextAlignment.RIGHT));
                     }
                     if (_display.ShowLineItemMaterialPrice)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Material", iTextTextAlignment.RIGHT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Material", TextAlignment.RIGHT));
                     }
                     if (_display.ShowLineItemLaborPrice)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Labor", iTextTextAlignment.RIGHT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Labor", TextAlignment.RIGHT));
                     }
                     if (_display.ShowLineItemTotalPrice)
                     {
-                        itemTable.AddHeaderCell(CreateHeaderCell("Total", iTextTextAlignment.RIGHT));
+                        itemTable.AddHeaderCell(CreateHeaderCell("Total", TextAlignment.RIGHT));
                     }
 
                     foreach (var item in itemsInCategory)
@@ -818,28 +817,28 @@ public sealed class PdfExporter
                 // Header
                 if (_display.ShowLineItemQuantity)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Qty", iTextTextAlignment.RIGHT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Qty", TextAlignment.RIGHT));
                 }
-                itemTable.AddHeaderCell(CreateHeaderCell("Description", iTextTextAlignment.LEFT));
+                itemTable.AddHeaderCell(CreateHeaderCell("Description", TextAlignment.LEFT));
                 if (_display.ShowLineItemLaborTask)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Labor Task", iTextTextAlignment.LEFT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Labor Task", TextAlignment.LEFT));
                 }
                 if (_display.ShowLineItemLaborHours)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Hrs", iTextTextAlignment.RIGHT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Hrs", TextAlignment.RIGHT));
                 }
                 if (_display.ShowLineItemMaterialPrice)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Material", iTextTextAlignment.RIGHT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Material", TextAlignment.RIGHT));
                 }
                 if (_display.ShowLineItemLaborPrice)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Labor", iTextTextAlignment.RIGHT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Labor", TextAlignment.RIGHT));
                 }
                 if (_display.ShowLineItemTotalPrice)
                 {
-                    itemTable.AddHeaderCell(CreateHeaderCell("Total", iTextTextAlignment.RIGHT));
+                    itemTable.AddHeaderCell(CreateHeaderCell("Total", TextAlignment.RIGHT));
                 }
 
                 foreach (var item in cat)
@@ -914,7 +913,7 @@ public sealed class PdfExporter
             table.SetBorder(new iTextBorders.SolidBorder(ColorConstants.LIGHT_GRAY, 1));
 
             table.AddHeaderCell(CreateHeaderCell("Item"));
-            table.AddHeaderCell(CreateHeaderCell("Amount", iTextTextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Amount", TextAlignment.RIGHT));
 
             AddRowIfPositive(table, "Travel", _totals.TravelFee);
             AddRowIfPositive(table, "Lodging", _totals.LodgingFee);
@@ -1123,12 +1122,12 @@ public sealed class PdfExporter
             table.SetWidth(ContentWidthPoints);
             table.SetBorder(new iTextBorders.SolidBorder(ColorConstants.LIGHT_GRAY, 1));
 
-            table.AddHeaderCell(CreateHeaderCell("Category", iTextTextAlignment.LEFT));
-            table.AddHeaderCell(CreateHeaderCell("Base", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Overhead", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Profit", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Tech Payout", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Adj Total", iTextTextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Category", TextAlignment.LEFT));
+            table.AddHeaderCell(CreateHeaderCell("Base", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Overhead", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Profit", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Tech Payout", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Adj Total", TextAlignment.RIGHT));
 
             // Every enum value is walked, including General, in enum declaration order rather than
             // the customer order.
@@ -1200,17 +1199,17 @@ public sealed class PdfExporter
             table.SetWidth(ContentWidthPoints);
             table.SetBorder(new iTextBorders.SolidBorder(ColorConstants.LIGHT_GRAY, 1));
 
-            table.AddHeaderCell(CreateHeaderCell("Cat", iTextTextAlignment.CENTER));
-            table.AddHeaderCell(CreateHeaderCell("Qty", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Unit", iTextTextAlignment.CENTER));
-            table.AddHeaderCell(CreateHeaderCell("Description", iTextTextAlignment.LEFT));
-            table.AddHeaderCell(CreateHeaderCell("Mat Cost", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Mk%", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Mat Sell", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Hrs", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Rate", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Labor Sell", iTextTextAlignment.RIGHT));
-            table.AddHeaderCell(CreateHeaderCell("Total", iTextTextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Cat", TextAlignment.CENTER));
+            table.AddHeaderCell(CreateHeaderCell("Qty", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Unit", TextAlignment.CENTER));
+            table.AddHeaderCell(CreateHeaderCell("Description", TextAlignment.LEFT));
+            table.AddHeaderCell(CreateHeaderCell("Mat Cost", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Mk%", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Mat Sell", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Hrs", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Rate", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Labor Sell", TextAlignment.RIGHT));
+            table.AddHeaderCell(CreateHeaderCell("Total", TextAlignment.RIGHT));
 
             foreach (var s in _scope.Where(x => x.Quantity > 0))
             {
