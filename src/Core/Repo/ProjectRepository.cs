@@ -311,8 +311,8 @@ WHERE project_id=$project_id;";
 
         // CreateProject always makes exactly one empty revision named "Rev 1", so Single() holds
         // here; the first package revision reuses it instead of adding a second one.
-        var revs = GetRevisions(created.ProjectId).Single();
-        RevisionHeader currentRev = revs;
+        var firstRev = GetRevisions(created.ProjectId).Single();
+        RevisionHeader currentRev = firstRev;
         var ordered = package.Revisions.OrderBy(r => r.Revision.RevisionNumber).ToList();
         // Revisions are replayed in ascending number order. Each one after the first gets a fresh
         // empty revision, and the stored number, name and timestamp are then overwritten with the
@@ -321,7 +321,7 @@ WHERE project_id=$project_id;";
         for (int i = 0; i < ordered.Count; i++)
         {
             var rp = ordered[i];
-            var targetRev = i == 0 ? revs : CreateRevisionFrom(created.ProjectId, null, rp.Revision.RevisionName);
+            var targetRev = i == 0 ? firstRev : CreateRevisionFrom(created.ProjectId, null, rp.Revision.RevisionName);
 
             using (var con = Open())
             using (var renameCmd = con.CreateCommand())
